@@ -1,0 +1,6 @@
+namespace Belnovel.Domain;
+
+public sealed record GameCandidate(
+    SteamAppId AppId,
+    string Name,
+    Uri? ArtworkUrl = null);
