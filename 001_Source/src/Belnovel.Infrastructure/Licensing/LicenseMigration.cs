@@ -29,7 +29,7 @@ public sealed class LicenseMigration : ILicenseMigration
         catch (HardwareIdException) { return; }          // nothing readable
 
         var decision = await _broker.MigrateAsync(saved.Key, saved.Hwid, stable, ct);
-        if (decision.Status == LicenseStatus.Authorized &&
+        if (decision.Status == LicenseStatus.Valid &&
             decision.Hwid == stable &&
             decision.Type is "premium" or "basic" &&
             decision.Expires is { } exp &&

@@ -1,0 +1,3 @@
+namespace Belnovel.Application;
+
+public sealed class GamePolicyException(string message) : Exception(message);

@@ -1,0 +1,6 @@
+namespace Belnovel.Application.Licensing;
+
+public interface ILicenseMigration
+{
+    Task MigrateSavedAsync(CancellationToken ct);
+}
