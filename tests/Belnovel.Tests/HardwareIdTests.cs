@@ -37,15 +37,4 @@ public sealed class HardwareIdTests
     [InlineData("FFFFFFFF-FFFF-FFFF-FFFF-FFFFFFFFFFFF")]
     public void V2RefusesUnusableUuids(string uuid)
         => Assert.Throws<HardwareIdException>(() => StableHardwareIdentity.Compute(uuid));
-
-    [Fact]
-    public async Task SavedV2LicenceUsesTheStableId()
-    {
-        var path = Path.GetTempFileName();
-        var store = new FileLicenseStore(path);
-        await store.SaveAsync(new SavedLicense("KEY-1", new string('A', 32)) { IdentityVersion = 2 }, default);
-        var identity = new StableHardwareIdentity(store, _ => Task.FromResult("STABLE"));
-        Assert.Equal("STABLE", await identity.GetAsync(default));
-        File.Delete(path);
-    }
 }

@@ -27,6 +27,14 @@ public sealed class LicenseStoreTests : IDisposable
     }
 
     [Fact]
+    public async Task SavedV2LicenceUsesTheStableId()
+    {
+        await _store.SaveAsync(_v1 with { IdentityVersion = 2 }, default);
+        var identity = new StableHardwareIdentity(_store, _ => Task.FromResult("STABLE"));
+        Assert.Equal("STABLE", await identity.GetAsync(default));
+    }
+
+    [Fact]
     public async Task RefusedMigrationLeavesTheV1Record()
     {
         await _store.SaveAsync(_v1, default);
