@@ -73,8 +73,8 @@ public sealed class HWIDGenerator : IHardwareIdProvider
     private static string ReadFirst(string query, string orderProperty, string valueProperty)
     {
         var scope = new ManagementScope(@"root\CIMV2");
-        var query_ = new ObjectQuery(query);
-        using var searcher = new ManagementObjectSearcher(scope, query_, new EnumerationOptions { Timeout = TimeSpan.FromSeconds(10) });
+        var objectQuery = new ObjectQuery(query);
+        using var searcher = new ManagementObjectSearcher(scope, objectQuery, new EnumerationOptions { Timeout = TimeSpan.FromSeconds(10) });
         using var results = searcher.Get();
         var rows = new List<(string Order, string Value)>();
         foreach (ManagementBaseObject o in results)
@@ -83,7 +83,7 @@ public sealed class HWIDGenerator : IHardwareIdProvider
             {
                 var value = Convert.ToString(o[valueProperty], CultureInfo.InvariantCulture)?.Trim();
                 if (!string.IsNullOrWhiteSpace(value))
-                    rows.Add((Convert.ToString(o[orderProperty], CultureInfo.InvariantCulture) ?? "", value!));
+                    rows.Add((Convert.ToString(o[orderProperty], CultureInfo.InvariantCulture) ?? "", value));
             }
         }
         return rows.OrderBy(static v => v.Order, StringComparer.Ordinal).Select(static v => v.Value).FirstOrDefault() ?? "";
